@@ -182,7 +182,7 @@ public partial class FENSAREXLic : IDisposable
         pLic->Limit1 = CombineCounts(num3, num2, 8388607);
         var num4 = newLic.pLic->Limit2;
         var num5 = pLic->Limit2;
-        pLic->Limit2 = (short)CombineCounts(num5, num4, int.MaxValue);
+        pLic->Limit2 = (short)CombineCounts(num5, num4, short.MaxValue);
         return CombineErr.OK;
     }
 
