@@ -8,7 +8,7 @@ namespace FENSAREX.License;
 /// </summary>
 internal struct CLicense
 {
-    internal static readonly DateTime FirstDay = new(1969, 12, 31);
+    private static readonly DateTime FirstDay = new(1969, 12, 31);
 
     public byte KeyVersion;
     public byte KeyType;
@@ -20,6 +20,12 @@ internal struct CLicense
     public int Limit1;
     public short Limit2;
     public ushort SupportDaysCardinal;
+
+    /// <summary>The count of days that SupportDaysCardinal holds for a date.</summary>
+    internal static int DayCount(DateTime date)
+    {
+        return (date - FirstDay).Days;
+    }
 
     public byte GetKeyVersion()
     {
@@ -34,12 +40,12 @@ internal struct CLicense
             return FENSAREXLic.ExpiredReturn();
         }
 
-        return SupportDaysCardinal - (DateTime.Today - FirstDay).Days;
+        return SupportDaysCardinal - DayCount(DateTime.Today);
     }
 
     /// <summary>Sets the expiry to today plus days.</summary>
     public void SetSupportTime(short days)
     {
-        SupportDaysCardinal = (ushort)((DateTime.Today - FirstDay).Days + days);
+        SupportDaysCardinal = (ushort)(DayCount(DateTime.Today) + days);
     }
 }

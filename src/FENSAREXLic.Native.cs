@@ -36,8 +36,7 @@ public partial class FENSAREXLic
     /// <summary>Stores the date as a count of days; dates from 1970-01-01 to 2149-06-05 fit.</summary>
     private unsafe void SetExpirationDate(uint year, uint month, uint day)
     {
-        var date = new DateTime((int)year, (int)month, (int)day);
-        pLic->SupportDaysCardinal = (ushort)(date - CLicense.FirstDay).Days;
+        pLic->SupportDaysCardinal = (ushort)CLicense.DayCount(new DateTime((int)year, (int)month, (int)day));
     }
 
     /// <summary>Hashes a scope to 1 to 255; 0 is left for enterprise licences.</summary>
