@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using ApplicationException = System.ApplicationException;
 
 namespace FENSAREX.License;
 
@@ -112,7 +111,6 @@ public partial class FENSAREXLic : IDisposable
         Marshal.FreeHGlobal((IntPtr)value);
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool CheckScopeHash(string ScopeString)
     {
         var value = (char*)Marshal.StringToHGlobalUni(ScopeString).ToPointer();
@@ -197,13 +195,11 @@ public partial class FENSAREXLic : IDisposable
 
     public unsafe bool IsPermanent
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get => pLic->SupportDaysCardinal == 0;
     }
 
     public unsafe bool IsExpired
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get => pLic->DaysToExpiration() < 0;
     }
 
@@ -226,7 +222,6 @@ public partial class FENSAREXLic : IDisposable
 
     public unsafe bool IsEnterprise
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get => pLic->ScopeHash == 0;
     }
 
@@ -240,9 +235,7 @@ public partial class FENSAREXLic : IDisposable
     public unsafe bool IsTrial
     {
         // Any nonzero key type counts as a trial, but the setter only writes 0 or 1.
-        [return: MarshalAs(UnmanagedType.U1)]
         get => pLic->KeyType != 0;
-        [param: MarshalAs(UnmanagedType.U1)]
         set => pLic->KeyType = value ? (byte)1 : (byte)0;
     }
 
@@ -355,7 +348,7 @@ public partial class FENSAREXLic : IDisposable
         return num;
     }
 
-    protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         // The native licence is released only when disposing is true.
         if (disposing)
