@@ -59,7 +59,7 @@ public partial class FENSAREXLic : IDisposable
         var value = (sbyte*)Marshal.StringToHGlobalAnsi(Key).ToPointer();
         // The native loader returns 1 to 6, shifted here to 0 to 5. Native 5 (case 4) means
         // success and leaves codeErr at OK.
-        switch ((int)LoadKeyString(pLic, value) - 1)
+        switch (LoadKeyString(pLic, value) - 1)
         {
             case 0:
             {
