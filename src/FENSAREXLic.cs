@@ -131,24 +131,22 @@ public partial class FENSAREXLic : IDisposable
     /// </summary>
     public virtual unsafe CombineErr Combine(FENSAREXLic newLic)
     {
-        var newLic2 = newLic.pLic;
-        var pLic2 = pLic;
-        if (pLic2->KeyType != newLic2->KeyType)
+        if (pLic->KeyType != newLic.pLic->KeyType)
         {
             return CombineErr.DifferentKeyTypes;
         }
 
-        if (pLic2->ProductId != newLic2->ProductId)
+        if (pLic->ProductId != newLic.pLic->ProductId)
         {
             return CombineErr.DifferentProducts;
         }
 
-        if (pLic2->ScopeHash != newLic2->ScopeHash)
+        if (pLic->ScopeHash != newLic.pLic->ScopeHash)
         {
             return CombineErr.DifferentScopes;
         }
 
-        if (newLic2->DaysToExpiration() < 0)
+        if (newLic.pLic->DaysToExpiration() < 0)
         {
             return CombineErr.NewKeyExpired;
         }
@@ -164,23 +162,19 @@ public partial class FENSAREXLic : IDisposable
         // otherwise the later expiry wins.
         if (pLic->SupportDaysCardinal != 0)
         {
-            if (newLic2->SupportDaysCardinal == 0)
+            if (newLic.pLic->SupportDaysCardinal == 0)
             {
                 pLic->SupportDaysCardinal = 0;
             }
-            else if (newLic2->DaysToExpiration() > pLic->DaysToExpiration())
+            else if (newLic.pLic->DaysToExpiration() > pLic->DaysToExpiration())
             {
                 pLic->SetSupportTime((short)newLic.pLic->DaysToExpiration());
             }
         }
 
-        var num2 = newLic.pLic->Limit1;
-        var num3 = pLic->Limit1;
         // Limit1 is capped at 8388607, the same value as Limit1Max.
-        pLic->Limit1 = CombineCounts(num3, num2, 8388607);
-        var num4 = newLic.pLic->Limit2;
-        var num5 = pLic->Limit2;
-        pLic->Limit2 = (short)CombineCounts(num5, num4, short.MaxValue);
+        pLic->Limit1 = CombineCounts(pLic->Limit1, newLic.pLic->Limit1, 8388607);
+        pLic->Limit2 = (short)CombineCounts(pLic->Limit2, newLic.pLic->Limit2, short.MaxValue);
         return CombineErr.OK;
     }
 
