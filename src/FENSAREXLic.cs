@@ -157,7 +157,7 @@ public partial class FENSAREXLic : IDisposable
         }
 
         // A combined key gets KeyId 0, the same value as CombinedKeyId.
-        pLic->KeyId = 0;
+        pLic->KeyId = CombinedKeyId;
         // A permanent licence stays permanent. A permanent new key makes this one permanent, and
         // otherwise the later expiry wins.
         if (pLic->SupportDaysCardinal != 0)
@@ -173,7 +173,7 @@ public partial class FENSAREXLic : IDisposable
         }
 
         // Limit1 is capped at 8388607, the same value as Limit1Max.
-        pLic->Limit1 = CombineCounts(pLic->Limit1, newLic.pLic->Limit1, 8388607);
+        pLic->Limit1 = CombineCounts(pLic->Limit1, newLic.pLic->Limit1, Limit1Max);
         pLic->Limit2 = (short)CombineCounts(pLic->Limit2, newLic.pLic->Limit2, short.MaxValue);
         return CombineErr.OK;
     }
@@ -260,7 +260,7 @@ public partial class FENSAREXLic : IDisposable
         set
         {
             // The range is -2 (not applicable) up to Limit1Max. -1 means unlimited.
-            if (value is >= -2 and <= 8388607)
+            if (value >= NotApplicable && value <= Limit1Max)
             {
                 pLic->Limit1 = value;
                 return;
@@ -275,7 +275,7 @@ public partial class FENSAREXLic : IDisposable
         get => pLic->Limit2;
         set
         {
-            if (value < -2)
+            if (value < NotApplicable)
             {
                 throw new ApplicationException("Limit2 must be greater than -3");
             }
@@ -308,27 +308,27 @@ public partial class FENSAREXLic : IDisposable
     /// </summary>
     protected virtual int CombineCounts(int originalCnt, int newCnt, int max)
     {
-        if (newCnt >= -2)
+        if (newCnt >= NotApplicable)
         {
             if (newCnt < 0)
             {
                 return newCnt;
             }
 
-            if (newCnt == 0)
+            if (newCnt == NoChange)
             {
                 return originalCnt;
             }
         }
 
-        if (originalCnt == -2 || originalCnt == 0)
+        if (originalCnt == NotApplicable || originalCnt == NoChange)
         {
             return newCnt;
         }
 
-        if (originalCnt == -1)
+        if (originalCnt == Unlimited)
         {
-            return -1;
+            return Unlimited;
         }
 
         // A sum that wraps or passes max is clamped, for example 8388600 + 10 gives 8388607 when
