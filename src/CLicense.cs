@@ -37,7 +37,7 @@ internal struct CLicense
     {
         if (SupportDaysCardinal == 0)
         {
-            return FENSAREXLic.ExpiredReturn();
+            return FENSAREXLic.PermanentDaysToExpiration();
         }
 
         return SupportDaysCardinal - DayCount(DateTime.Today);

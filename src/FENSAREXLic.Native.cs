@@ -28,7 +28,7 @@ public partial class FENSAREXLic
         Marshal.FreeHGlobal((IntPtr)lic);
     }
 
-    internal static int ExpiredReturn()
+    internal static int PermanentDaysToExpiration()
     {
         return int.MaxValue;
     }

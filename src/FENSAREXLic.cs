@@ -299,7 +299,7 @@ public partial class FENSAREXLic : IDisposable
         return result;
     }
 
-    public static int MaxDaysToExpiration => ExpiredReturn();
+    public static int MaxDaysToExpiration => PermanentDaysToExpiration();
 
     /// <summary>
     /// Rules in order: a new value of -1 or -2 replaces the old one. A new value of 0 (NoChange)
